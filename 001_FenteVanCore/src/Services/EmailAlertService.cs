@@ -100,6 +100,8 @@ public class EmailAlertService
             Body    = body,
         };
 
-        await client.SendMailAsync(msg, ct);
+        // net48's SendMailAsync takes no token; cancelling aborts the send through SendAsyncCancel.
+        using (ct.Register(client.SendAsyncCancel))
+            await client.SendMailAsync(msg);
     }
 }

@@ -396,7 +396,7 @@ public class FileOperationService
             case ConflictRule.Overwrite:
                 return dstFile;
 
-            case ConflictRule.Rename:
+            case ConflictRule.RenameWithSuffix:
                 return BuildRenamedPath(dstFile);
 
             // Any unrecognised rule behaves like Overwrite.
@@ -511,7 +511,7 @@ public class FileOperationService
                 _repo.RecordRunOutcome(task.Id, DateTime.UtcNow,
                     success: status == RunStatus.Success && error == null,
                     isRetry: isRetry,
-                    files:   filesCopied,
+                    filesCopied: filesCopied,
                     error:   error);
         }
         catch

@@ -441,7 +441,7 @@ public class MainForm : Form
 
     private void AddTask()
     {
-        using var form = new TaskEditForm(_repo);
+        using var form = new TaskEditForm(_repo, null);
         if (form.ShowDialog(this) == DialogResult.OK) LoadTasks();
     }
 
@@ -545,7 +545,7 @@ public class MainForm : Form
                 var repo = new Repository();
                 var uncManager = new UncConnectionManager();
                 var result = await new FileOperationService(repo, uncManager)
-                    .ExecuteAsync(task, default, progress, filesModifiedSince: since);
+                    .ExecuteAsync(task, default, progress, sinceOverride: since);
                 uncManager.Dispose();
                 Invoke(() =>
                 {

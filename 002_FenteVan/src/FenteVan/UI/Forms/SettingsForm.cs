@@ -120,7 +120,7 @@ public class SettingsForm : Form
 
         AddLabel("SMTP host:", ref y);
         var smtpHostPanel = new FlowLayoutPanel { Left = 14, Top = y, AutoSize = true };
-        _txtSmtpHost = new TextBox { Width = 260, PlaceholderText = "smtp.example.com" };
+        _txtSmtpHost = new TextBox { Width = 260 };
         var lblPort = new Label { Text = "  Port:", AutoSize = true, TextAlign = ContentAlignment.MiddleLeft };
         _numSmtpPort = new NumericUpDown { Width = 70, Minimum = 1, Maximum = 65535, Value = 587 };
         _chkSmtpSsl = new CheckBox { Text = "SSL/TLS", AutoSize = true, Checked = true, TextAlign = ContentAlignment.MiddleLeft };
@@ -134,18 +134,18 @@ public class SettingsForm : Form
         y += 28;
 
         AddLabel("SMTP password:", ref y);
-        _txtSmtpPass = new TextBox { Left = 14, Top = y, Width = 300, UseSystemPasswordChar = true, PlaceholderText = "(unchanged)" };
+        _txtSmtpPass = new TextBox { Left = 14, Top = y, Width = 300, UseSystemPasswordChar = true };
         _txtSmtpPass.TextChanged += (_, _) => _smtpPasswordChanged = true;
         Controls.Add(_txtSmtpPass);
         y += 28;
 
         AddLabel("From email address:", ref y);
-        _txtSmtpFrom = new TextBox { Left = 14, Top = y, Width = 300, PlaceholderText = "fentevan@example.com" };
+        _txtSmtpFrom = new TextBox { Left = 14, Top = y, Width = 300 };
         Controls.Add(_txtSmtpFrom);
         y += 28;
 
         AddLabel("Alert recipient email:", ref y);
-        _txtAlertTo = new TextBox { Left = 14, Top = y, Width = 300, PlaceholderText = "admin@example.com" };
+        _txtAlertTo = new TextBox { Left = 14, Top = y, Width = 300 };
         Controls.Add(_txtAlertTo);
         y += 34;
 

@@ -328,7 +328,7 @@ public class TaskEditForm : Form
         };
 
         page.Controls.Add(MakeLabel("File type filter (comma-separated patterns):"));
-        _txtFilter = new TextBox { Width = 400, PlaceholderText = "e.g. *.csv, *.txt  (leave blank for all files)" };
+        _txtFilter = new TextBox { Width = 400 };
         page.Controls.Add(_txtFilter);
         page.Controls.Add(MakeNote("Examples: *.csv   or   *.csv, *.txt   or   Report_*.xlsx"));
 
@@ -786,10 +786,10 @@ public class TaskEditForm : Form
 
     private static void BrowseFolder(TextBox target)
     {
-        using var dlg = new FolderBrowserDialog { Description = "Select folder", UseDescriptionForTitle = true };
+        using var dlg = new FolderBrowserDialog { Description = "Select folder" };
         // Opens the browser at the folder already typed, if there is one.
         if (!string.IsNullOrWhiteSpace(target.Text))
-            dlg.InitialDirectory = target.Text;
+            dlg.SelectedPath = target.Text;
         if (dlg.ShowDialog() == DialogResult.OK)
             target.Text = dlg.SelectedPath;
     }

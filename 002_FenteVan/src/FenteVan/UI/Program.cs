@@ -1,0 +1,14 @@
+using FenteVan.UI.Forms;
+
+namespace FenteVan.UI;
+
+internal static class Program
+{
+    [STAThread]
+    private static void Main()
+    {
+        Application.EnableVisualStyles();
+        Application.SetCompatibleTextRenderingDefault(false);
+        Application.Run(new MainForm());
+    }
+}

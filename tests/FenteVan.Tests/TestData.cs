@@ -1,0 +1,40 @@
+using FenteVan.Core.Data;
+using FenteVan.Core.Models;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace FenteVan.Tests;
+
+/// <summary>Points the database and data folder at a fresh temporary folder for each test.</summary>
+public abstract class TestData : IDisposable
+{
+    protected readonly string Root = Path.Combine(Path.GetTempPath(), "fentevan-test-" + Guid.NewGuid().ToString("N"));
+    protected readonly Repository Repo = new();
+
+    protected TestData()
+    {
+        Database.DataDirectory = Path.Combine(Root, "data");
+    }
+
+    protected string Folder(string name, params string[] files)
+    {
+        var dir = Path.Combine(Root, name);
+        Directory.CreateDirectory(dir);
+        foreach (var f in files) File.WriteAllText(Path.Combine(dir, f), f);
+        return dir;
+    }
+
+    protected CopyTask AddTask(string source, string destination, Action<CopyTask>? change = null)
+    {
+        var task = new CopyTask { Name = "t" + Guid.NewGuid().ToString("N").Substring(0, 6), SourcePath = source, DestinationPath = destination };
+        change?.Invoke(task);
+        task.Id = Repo.InsertTask(task);
+        return Repo.GetTask(task.Id)!;
+    }
+
+    public virtual void Dispose()
+    {
+        try { Directory.Delete(Root, recursive: true); } catch { }
+    }
+}
