@@ -226,7 +226,6 @@ public class MainForm : Form
         _grid = new DataGridView
         {
             Dock = DockStyle.Fill,
-            ReadOnly = true,
             AllowUserToAddRows = false,
             AllowUserToDeleteRows = false,
             AllowUserToResizeRows = false,
@@ -255,6 +254,9 @@ public class MainForm : Form
         _grid.Columns.Add(new DataGridViewTextBoxColumn { Name = "colStatus", HeaderText = "Status", FillWeight = 80 });
         _grid.Columns.Add(new DataGridViewTextBoxColumn { Name = "colFiles", HeaderText = "Files", FillWeight = 50 });
         _grid.Columns.Add(new DataGridViewCheckBoxColumn { Name = "colEnabled", HeaderText = "Enabled", FillWeight = 55, ReadOnly = false });
+        // Only Enabled is edited in the grid. A read-only grid would lock its checkboxes too, so the
+        // other columns are made read-only one by one.
+        foreach (DataGridViewColumn column in _grid.Columns) column.ReadOnly = column.Name != "colEnabled";
 
         _grid.CellValueChanged += OnEnabledToggled;
         // A checkbox edit is only committed when the cell loses focus. Committing on the

@@ -119,7 +119,7 @@ public class SettingsForm : Form
         AddSectionHeader("Email Alerts (SMTP)", ref y);
 
         AddLabel("SMTP host:", ref y);
-        var smtpHostPanel = new FlowLayoutPanel { Left = 14, Top = y, AutoSize = true };
+        var smtpHostPanel = new FlowLayoutPanel { Left = 14, Top = y, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink };
         _txtSmtpHost = new TextBox { Width = 260 };
         var lblPort = new Label { Text = "  Port:", AutoSize = true, TextAlign = ContentAlignment.MiddleLeft };
         _numSmtpPort = new NumericUpDown { Width = 70, Minimum = 1, Maximum = 65535, Value = 587 };

@@ -95,7 +95,7 @@ public class TaskEditForm : Form
         tabs.TabPages.Add(BuildFiltersTab());
         tabs.TabPages.Add(BuildErrorsTab());
 
-        var btnSave   = new Button { Text = "Save",   Width = 86, Height = 28, DialogResult = DialogResult.OK     };
+        var btnSave   = new Button { Text = "Save",   Width = 86, Height = 28 }; // OnSave sets OK once valid
         var btnCancel = new Button { Text = "Cancel", Width = 86, Height = 28, DialogResult = DialogResult.Cancel };
         btnSave.Click += OnSave;
         AcceptButton  = btnSave;
@@ -295,8 +295,9 @@ public class TaskEditForm : Form
         foreach (DayOfWeek d in Enum.GetValues<DayOfWeek>())
             _clbDays.Items.Add(d.ToString(), false);
         // ItemCheck fires before the checked state changes. BeginInvoke defers the label update
-        // until after the change, so CheckedIndices already includes the toggled day.
-        _clbDays.ItemCheck += (_, _) => BeginInvoke(UpdateNextRunLabel);
+        // until after the change, so CheckedIndices already includes the toggled day. While
+        // PopulateFromTask checks days there is no handle yet; the constructor updates the label.
+        _clbDays.ItemCheck += (_, _) => { if (IsHandleCreated) BeginInvoke(UpdateNextRunLabel); };
         page.Controls.Add(_clbDays);
 
         page.Controls.Add(new Label { Height = 8 }); // spacer
