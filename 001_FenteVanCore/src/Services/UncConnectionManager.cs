@@ -1,5 +1,5 @@
-using System.Diagnostics;
 using FenteVan.Core.Models;
+using static FenteVan.Core.Services.CommandRunner;
 
 namespace FenteVan.Core.Services;
 
@@ -97,8 +97,7 @@ public sealed class UncConnectionManager : IDisposable
         var server = share.Substring(0, share.IndexOf('\\', 2));
 
         var (_, listing) = Net("use");
-        var sessions = listing.Split('\n')
-            .SelectMany(line => line.Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries))
+        var sessions = listing.Split(' ')
             .Where(word => word.StartsWith(server + @"\", StringComparison.OrdinalIgnoreCase)
                         || word.Equals(server, StringComparison.OrdinalIgnoreCase))
             .Distinct(StringComparer.OrdinalIgnoreCase)
@@ -115,23 +114,10 @@ public sealed class UncConnectionManager : IDisposable
 
     private static (int Code, string Output) Net(string arguments)
     {
-        var psi = new ProcessStartInfo("net.exe", arguments)
-        {
-            UseShellExecute        = false,
-            CreateNoWindow         = true,
-            RedirectStandardOutput = true,
-            RedirectStandardError  = true,
-        };
-        using var process = Process.Start(psi)!;
-        var error  = process.StandardError.ReadToEndAsync();
-        var output = process.StandardOutput.ReadToEnd();
-        process.WaitForExit();
-        var text = (output + "\n" + error.Result).Trim();
+        var (code, output) = Run("net.exe", arguments);
         // net separates its lines with blank ones; one line reads better in a message box.
-        return (process.ExitCode, string.Join(" ", text.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries)));
+        return (code, string.Join(" ", output.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries)));
     }
-
-    private static string Quote(string argument) => "\"" + argument.Replace("\"", "\\\"") + "\"";
 
     private sealed class Session : IDisposable
     {

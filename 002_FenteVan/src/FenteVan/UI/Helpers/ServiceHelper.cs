@@ -1,6 +1,6 @@
-using System.Diagnostics;
 using System.ServiceProcess;
 using FenteVan.Core;
+using static FenteVan.Core.Services.CommandRunner;
 
 namespace FenteVan.UI.Helpers;
 
@@ -89,28 +89,5 @@ public static class ServiceHelper
         return (true, $"Service {wanted}.");
     }
 
-    private static (int Code, string Output) Sc(string arguments)
-    {
-        var psi = new ProcessStartInfo("sc.exe", arguments)
-        {
-            UseShellExecute        = false,
-            CreateNoWindow         = true,
-            RedirectStandardOutput = true,
-            RedirectStandardError  = true,
-        };
-        try
-        {
-            using var process = Process.Start(psi)!;
-            var error  = process.StandardError.ReadToEndAsync();
-            var output = process.StandardOutput.ReadToEnd();
-            process.WaitForExit();
-            return (process.ExitCode, (output + error.Result).Trim());
-        }
-        catch (Exception ex)
-        {
-            return (-1, $"sc.exe could not be run: {ex.Message}");
-        }
-    }
-
-    private static string Quote(string argument) => "\"" + argument + "\"";
+    private static (int Code, string Output) Sc(string arguments) => Run("sc.exe", arguments);
 }
