@@ -1,5 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
 using FenteVan.Core.Models;
 using FenteVan.Core.Services;
 using netDumbster.smtp;
@@ -9,18 +7,6 @@ namespace FenteVan.Tests;
 
 public class EmailTests : TestData
 {
-    internal static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
-    }
-
-    internal void ConfigureSmtp(int port) =>
-        Repo.SetSmtpConfig(new SmtpConfig { Host = "127.0.0.1", Port = port, UseSsl = false, FromAddress = "fentevan@x.test" }, null);
-
     [Fact]
     public async Task SendTestEmail_ReachesTheServer()
     {

@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Sockets;
 using FenteVan.Core.Data;
 using FenteVan.Core.Models;
 using Xunit;
@@ -32,6 +34,18 @@ public abstract class TestData : IDisposable
         task.Id = Repo.InsertTask(task);
         return Repo.GetTask(task.Id)!;
     }
+
+    protected static int FreePort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
+    }
+
+    protected void ConfigureSmtp(int port) =>
+        Repo.SetSmtpConfig(new SmtpConfig { Host = "127.0.0.1", Port = port, UseSsl = false, FromAddress = "fentevan@x.test" }, null);
 
     public virtual void Dispose()
     {
