@@ -1,6 +1,5 @@
 using FenteVan.Core.Models;
 using FenteVan.Core.Services;
-using netDumbster.smtp;
 using Xunit;
 
 namespace FenteVan.Tests;
@@ -10,10 +9,7 @@ public class EmailTests : TestData
     [Fact]
     public async Task SendTestEmail_ReachesTheServer()
     {
-        var port = FreePort();
-        using var server = SimpleSmtpServer.Start(port);
-        ConfigureSmtp(port);
-        Repo.SetAlertEmail("admin@x.test");
+        using var server = StartSmtp();
 
         Assert.Null(await new EmailAlertService(Repo).SendTestEmailAsync());
 

@@ -1,7 +1,6 @@
 using FenteVan.Core.Models;
 using FenteVan.Core.Services;
 using FenteVan.Service;
-using netDumbster.smtp;
 using Xunit;
 
 namespace FenteVan.Tests;
@@ -71,10 +70,7 @@ public class SchedulerTests : TestData
     [Fact]
     public async Task FailingTask_IsRetriedUntilMaxRetriesAndAlertsOnce()
     {
-        var port = FreePort();
-        using var smtp = SimpleSmtpServer.Start(port);
-        ConfigureSmtp(port);
-        Repo.SetAlertEmail("admin@x.test");
+        using var smtp = StartSmtp();
         var slot = DateTime.Now.AddMinutes(-1);
         var task = AddTask(Path.Combine(Root, "missing"), Path.Combine(Root, "out"), t =>
         {

@@ -2,6 +2,7 @@ using System.Net;
 using System.Net.Sockets;
 using FenteVan.Core.Data;
 using FenteVan.Core.Models;
+using netDumbster.smtp;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -46,6 +47,16 @@ public abstract class TestData : IDisposable
 
     protected void ConfigureSmtp(int port) =>
         Repo.SetSmtpConfig(new SmtpConfig { Host = "127.0.0.1", Port = port, UseSsl = false, FromAddress = "fentevan@x.test" }, null);
+
+    /// <summary>A fake SMTP server on a free loopback port, configured as the alert mail's server and recipient.</summary>
+    protected SimpleSmtpServer StartSmtp()
+    {
+        var port = FreePort();
+        var server = SimpleSmtpServer.Start(port);
+        ConfigureSmtp(port);
+        Repo.SetAlertEmail("admin@x.test");
+        return server;
+    }
 
     public virtual void Dispose()
     {
