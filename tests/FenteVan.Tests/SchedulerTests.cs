@@ -54,6 +54,22 @@ public class SchedulerTests : TestData
     }
 
     [Fact]
+    public async Task LongRun_DoesNotHoldBackAnotherTasksSchedule()
+    {
+        FileOperationService.DelayEachCopyForTests = TimeSpan.FromMilliseconds(300);
+        // Tasks are read in name order, so the long one comes first.
+        var longRun = AddTask(Folder("long", Enumerable.Range(1, 50).Select(i => $"f{i}.txt").ToArray()), Path.Combine(Root, "out-long"),
+            t => { t.Name = "a-long"; t.Schedule = EverySecond; });
+        var quick = AddTask(Folder("quick"), Path.Combine(Root, "out-quick"), t => { t.Name = "b-quick"; t.Schedule = EverySecond; });
+
+        await RunScheduler(() => Repo.GetTask(quick.Id)!.LastRun != null);
+
+        // The quick task ran while the long copy was under way, which the stop then cut short.
+        Assert.NotNull(Repo.GetTask(quick.Id)!.LastRun);
+        Assert.Null(Repo.GetTask(longRun.Id)!.LastRun);
+    }
+
+    [Fact]
     public async Task DailyTaskBeforeItsTimeAndDisabledTask_DoNotRun()
     {
         var at = DateTime.Now.AddHours(2);

@@ -8,7 +8,8 @@ namespace FenteVan.Service;
 /// Runs each enabled task when its schedule is due, one run of a task at a time, retries a failed
 /// task after its delay, alerts at MaxRetries consecutive failures, and keeps logs and history
 /// trimmed. The task list is read again whenever the UI changes it (the config version).
-/// All bookkeeping happens on the loop; a run only reports back through its result.
+/// Each run goes on in the thread pool, apart from the loop, so a long copy holds back no other
+/// task. All bookkeeping happens on the loop; a run only reports back through its result.
 /// </summary>
 public sealed class Scheduler
 {
@@ -76,7 +77,7 @@ public sealed class Scheduler
                 _due[task.Id] = task.Schedule.ComputeNextRun(task.LastRun?.ToLocalTime());
             var isRetry = _retryAt.TryGetValue(task.Id, out var retryAt) && retryAt <= now;
             if (isRetry || _due[task.Id] <= now)
-                _running[task.Id] = RunAsync(engine, task.Id, isRetry, ct);
+                _running[task.Id] = Task.Run(() => RunAsync(engine, task.Id, isRetry, ct));
         }
     }
 
