@@ -138,4 +138,31 @@ public class RepositoryTests : TestData
         Repo.ClearLogs();
         Assert.Empty(Repo.GetLogs());
     }
+
+    [Fact]
+    public void Logs_ViewerDaysAreLocalDaysOutsideUtc()
+    {
+        var zone = Environment.GetEnvironmentVariable("TZ");
+        Environment.SetEnvironmentVariable("TZ", "Asia/Tokyo");
+        TimeZoneInfo.ClearCachedData();
+        try
+        {
+            Assert.Equal(TimeSpan.FromHours(9), TimeZoneInfo.Local.BaseUtcOffset);
+            var task = AddTask("a", "b");
+            var day = new DateTime(2026, 12, 16, 0, 0, 0, DateTimeKind.Local);
+            Repo.AddLogEntries(new[]
+            {
+                new LogEntry { TaskId = task.Id, RunId = "aaaaaaaa", Timestamp = day.AddHours(8).ToUniversalTime(),  Message = "that morning" },
+                new LogEntry { TaskId = task.Id, RunId = "aaaaaaaa", Timestamp = day.AddHours(-1).ToUniversalTime(), Message = "the evening before" },
+            });
+
+            // As LogViewerForm asks: from the From day's midnight to the midnight after the To day.
+            Assert.Equal("that morning", Assert.Single(Repo.GetLogs(task.Id, day, day.AddDays(1))).Message);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("TZ", zone);
+            TimeZoneInfo.ClearCachedData();
+        }
+    }
 }

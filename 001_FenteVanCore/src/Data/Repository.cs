@@ -329,10 +329,9 @@ public class Repository
 
         var conditions = new List<string>();
         if (taskId.HasValue) { conditions.Add("l.task_id = $tid"); cmd.Parameters.AddWithValue("$tid", taskId.Value); }
-        // Timestamps are compared as text. This only orders correctly when from/to are formatted
-        // like the stored values.
-        if (from.HasValue)   { conditions.Add("l.timestamp >= $from"); cmd.Parameters.AddWithValue("$from", from.Value.ToString("O")); }
-        if (to.HasValue)     { conditions.Add("l.timestamp <= $to");   cmd.Parameters.AddWithValue("$to",   to.Value.ToString("O")); }
+        // Timestamps are compared as text, so from/to take the stored values' form (UTC, ending in Z).
+        if (from.HasValue)   { conditions.Add("l.timestamp >= $from"); cmd.Parameters.AddWithValue("$from", UtcText.Store(from.Value)); }
+        if (to.HasValue)     { conditions.Add("l.timestamp <= $to");   cmd.Parameters.AddWithValue("$to",   UtcText.Store(to.Value)); }
         // An empty level or "All" means every level.
         if (!string.IsNullOrEmpty(level) && level != "All") { conditions.Add("l.level = $level"); cmd.Parameters.AddWithValue("$level", level); }
 
