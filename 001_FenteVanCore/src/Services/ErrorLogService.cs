@@ -125,8 +125,10 @@ public static class ErrorLogService
     }
 
     /// <summary>
-    /// Missing, empty or unreadable files yield an empty dictionary; individual lines
-    /// that aren't valid entries are skipped.
+    /// Missing or empty files yield an empty dictionary; individual lines that aren't valid
+    /// entries are skipped. A file that is there but can't be read (held open by another
+    /// process) throws, so Mutate skips this update rather than write back without the other
+    /// tasks' entries.
     /// </summary>
     private static Dictionary<int, ErrorRecord> Read()
     {
@@ -150,9 +152,9 @@ public static class ErrorLogService
                 }
             }
         }
-        catch
+        catch when (!File.Exists(ErrorLogPath))
         {
-            // An unreadable file is treated as empty.
+            // The file went away between the check and the read: it is empty.
         }
         return entries;
     }

@@ -14,7 +14,8 @@ public sealed class AboutForm : Form
         var buildDate = System.IO.File.GetLastWriteTime(asm!.Location);
 
         Text            = "About FenteVan";
-        Size            = new Size(360, 220);
+        // The rows are placed in client coordinates, so the client area is what is sized.
+        ClientSize      = new Size(344, 220);
         FormBorderStyle = FormBorderStyle.FixedDialog;
         MaximizeBox     = MinimizeBox = false;
         StartPosition   = FormStartPosition.CenterParent;

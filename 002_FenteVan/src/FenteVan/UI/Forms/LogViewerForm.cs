@@ -220,7 +220,7 @@ namespace FenteVan.UI.Forms
                 string msg = row.Cells["colMessage"].Value?.ToString() ?? "";
                 sb.AppendLine(string.Join(",",
                     $"\"{row.Cells["colTimestamp"].Value}\"",
-                    $"\"{row.Cells["colTask"].Value}\"",
+                    $"\"{row.Cells["colTask"].Value?.ToString().Replace("\"", "\"\"")}\"",
                     $"\"{row.Cells["colRunId"].Value}\"",
                     $"\"{row.Cells["colLevel"].Value}\"",
                     $"\"{msg.Replace("\"", "\"\"")}\""));

@@ -477,6 +477,8 @@ public class MainForm : Form
         var task = _repo.GetTask(id.Value);
         // Returns silently if the task was deleted after the grid was last loaded.
         if (task == null) return;
+        // The menus reach here while a run still goes on; a second run would race the first.
+        if (!_btnRunNow.Enabled) { SetStatus("A run is already in progress."); return; }
 
         _btnRunNow.Enabled = false;
         SetStatus($"Running '{task.Name}'...");
@@ -493,7 +495,7 @@ public class MainForm : Form
             try
             {
                 var repo = new Repository();
-                var uncManager = new UncConnectionManager();
+                using var uncManager = new UncConnectionManager();
                 var result = await new FileOperationService(repo, uncManager).ExecuteAsync(task, default, progress);
                 uncManager.Dispose();
                 // Run Now is re-enabled only here or in the catch block. Whichever path finishes,
@@ -511,6 +513,8 @@ public class MainForm : Form
             }
             catch (Exception ex)
             {
+                // The window was closed during the run: there is nothing left to report to.
+                if (IsDisposed) return;
                 Invoke(() =>
                 {
                     _btnRunNow.Enabled = true;
@@ -527,6 +531,7 @@ public class MainForm : Form
         if (id == null) { SetStatus("Select a task to run."); return; }
         var task = _repo.GetTask(id.Value);
         if (task == null) return;
+        if (!_btnRunNow.Enabled) { SetStatus("A run is already in progress."); return; }
 
         var days = AskCatchupDays(task.Name);
         if (days == null) return; // cancelled
@@ -545,7 +550,7 @@ public class MainForm : Form
             try
             {
                 var repo = new Repository();
-                var uncManager = new UncConnectionManager();
+                using var uncManager = new UncConnectionManager();
                 var result = await new FileOperationService(repo, uncManager)
                     .ExecuteAsync(task, default, progress, sinceOverride: since);
                 uncManager.Dispose();
@@ -561,6 +566,7 @@ public class MainForm : Form
             }
             catch (Exception ex)
             {
+                if (IsDisposed) return;
                 Invoke(() =>
                 {
                     _btnRunNow.Enabled = true;
