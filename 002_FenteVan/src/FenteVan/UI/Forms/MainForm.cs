@@ -497,7 +497,6 @@ public class MainForm : Form
                 var repo = new Repository();
                 using var uncManager = new UncConnectionManager();
                 var result = await new FileOperationService(repo, uncManager).ExecuteAsync(task, default, progress);
-                uncManager.Dispose();
                 // Run Now is re-enabled only here or in the catch block. Whichever path finishes,
                 // the button comes back.
                 Invoke(() =>
@@ -553,7 +552,6 @@ public class MainForm : Form
                 using var uncManager = new UncConnectionManager();
                 var result = await new FileOperationService(repo, uncManager)
                     .ExecuteAsync(task, default, progress, sinceOverride: since);
-                uncManager.Dispose();
                 Invoke(() =>
                 {
                     _btnRunNow.Enabled = true;
