@@ -600,13 +600,13 @@ public class MainForm : Form
         var lblUnit = new Label { Text = "days", Left = 96, Top = 67, AutoSize = true };
         var lblSince = new Label { Left = 16, Top = 92, Width = 340, AutoSize = false, ForeColor = System.Drawing.Color.DimGray };
         // Recomputed on every change so the preview date follows the number.
-        var RefreshSince = () =>
+        var refreshSince = () =>
         {
             var since = DateTime.Now.AddDays(-(int)num.Value);
             lblSince.Text = $"Files modified on or after: {since:dd MMMM yyyy}";
         };
-        num.ValueChanged += (_, _) => RefreshSince();
-        RefreshSince();
+        num.ValueChanged += (_, _) => refreshSince();
+        refreshSince();
         var btnOk = new Button { Text = "Run", DialogResult = DialogResult.OK, Width = 80 };
         var btnCancel = new Button { Text = "Cancel", DialogResult = DialogResult.Cancel, Width = 80 };
         var pnl = new FlowLayoutPanel { Dock = DockStyle.Bottom, FlowDirection = FlowDirection.RightToLeft, Height = 44, Padding = new Padding(6, 7, 6, 0), WrapContents = false };

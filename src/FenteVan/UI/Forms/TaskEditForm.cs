@@ -45,7 +45,7 @@ public class TaskEditForm : Form
     /// Read by InitializeComponent for the title, so _existing must be assigned before
     /// InitializeComponent runs.
     /// </summary>
-    private bool _isEdit => _existing is not null;
+    private bool IsEdit => _existing is not null;
     /// <summary>
     /// Holds the credentials in the same order as the combo items after the "(none)" entry at index
     /// 0.
@@ -63,7 +63,7 @@ public class TaskEditForm : Form
         // PopulateFromTask, because SetCredCombo searches both this list and the combo items.
         LoadCredentials();
 
-        if (_isEdit)
+        if (IsEdit)
             PopulateFromTask(_existing!);
         else
             SetDefaults();
@@ -79,7 +79,7 @@ public class TaskEditForm : Form
 
     private void InitializeComponent()
     {
-        Text          = _isEdit ? "Edit Task" : "Add Task";
+        Text          = IsEdit ? "Edit Task" : "Add Task";
         Size          = new Size(640, 680);
         MinimumSize   = new Size(600, 640);
         FormBorderStyle = FormBorderStyle.FixedDialog;
@@ -498,11 +498,11 @@ public class TaskEditForm : Form
     private void SetCredCombo(ComboBox cmb, int? credId)
     {
         if (credId is null) { cmb.SelectedIndex = 0; return; }
-        var idx = _credentials.FirstOrDefault(c => c.Id == credId);
-        if (idx is null) { cmb.SelectedIndex = 0; return; }
+        var cred = _credentials.FirstOrDefault(c => c.Id == credId);
+        if (cred is null) { cmb.SelectedIndex = 0; return; }
         // Matching is by name. If two credentials share a name, the first one in the combo is
         // selected.
-        var pos = cmb.Items.IndexOf(idx.Name);
+        var pos = cmb.Items.IndexOf(cred.Name);
         cmb.SelectedIndex = pos >= 0 ? pos : 0;
     }
 
@@ -582,7 +582,7 @@ public class TaskEditForm : Form
 
     private void OnSave(object? sender, EventArgs e)
     {
-        if (!Validate()) return;
+        if (!ValidateFields()) return;
 
         // CreatedAt is set only for a new task. When editing, the existing instance is changed in
         // place.
@@ -614,7 +614,7 @@ public class TaskEditForm : Form
 
         // Insert or update is decided by whether the dialog was opened with a task, not by
         // anything on the task object.
-        if (_isEdit)
+        if (IsEdit)
             _repo.UpdateTask(task);
         else
             _repo.InsertTask(task);
@@ -623,7 +623,7 @@ public class TaskEditForm : Form
         Close();
     }
 
-    private bool Validate()
+    private bool ValidateFields()
     {
         if (string.IsNullOrWhiteSpace(_txtName.Text))
         { Warn("Task name is required."); return false; }

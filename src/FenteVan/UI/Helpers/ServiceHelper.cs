@@ -10,8 +10,6 @@ namespace FenteVan.UI.Helpers;
 /// </summary>
 public static class ServiceHelper
 {
-    private const int NotInstalled = 1060;
-
     /// <summary>The service's state, or null while it is not installed (or sc can't say).</summary>
     public static ServiceControllerStatus? GetStatus()
     {
