@@ -426,7 +426,7 @@ public class FileOperationService
     private static void CopyFile(string src, string dst)
     {
         if (DelayEachCopyForTests > TimeSpan.Zero)
-            System.Threading.Thread.Sleep(DelayEachCopyForTests); // test-only, zero in production
+            Thread.Sleep(DelayEachCopyForTests); // test-only, zero in production
         // overwrite: true is required, because Overwrite, Rename-free recovery and retries all
         // target files that may already exist.
         File.Copy(src, dst, overwrite: true);

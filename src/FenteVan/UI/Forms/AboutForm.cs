@@ -11,7 +11,7 @@ public sealed class AboutForm : Form
         string version = asm?.GetName().Version?.ToString(3) ?? "1.0.0";
         // The build date is the entry assembly file's last write time in local time, so anything
         // that rewrites the file changes the date shown.
-        var buildDate = System.IO.File.GetLastWriteTime(asm!.Location);
+        var buildDate = File.GetLastWriteTime(asm!.Location);
 
         Text            = "About FenteVan";
         // The rows are placed in client coordinates, so the client area is what is sized.
@@ -42,7 +42,7 @@ public sealed class AboutForm : Form
         AddRow("Version:",   version,                                        ref y);
         AddRow("Built:",     buildDate.ToString("dd MMMM yyyy, HH:mm"),      ref y);
         AddRow("Platform:",  ".NET 8 / Windows",                             ref y);
-        AddRow("Company:",   "Prirobex",                                         ref y);
+        AddRow("Company:",   "Prirobex",                                     ref y);
 
         var ok = new Button
         {
@@ -76,7 +76,7 @@ public sealed class AboutForm : Form
             Location  = new Point(20, y),
             Size      = new Size(80, 20),
             ForeColor = Color.Gray,
-            TextAlign = System.Drawing.ContentAlignment.MiddleRight,
+            TextAlign = ContentAlignment.MiddleRight,
         });
         Controls.Add(new Label
         {

@@ -50,7 +50,7 @@ public class MainForm : Form
     public MainForm()
     {
         InitializeComponent();
-        Icon = Helpers.AppIcon.Get();
+        Icon = AppIcon.Get();
         LoadTasks();
         UpdateServiceStatus();
     }
@@ -313,7 +313,7 @@ public class MainForm : Form
     private void BuildStatusStrip()
     {
         _statusStrip = new StatusStrip();
-        _lblStatus = new ToolStripStatusLabel("Ready") { Spring = true, TextAlign = System.Drawing.ContentAlignment.MiddleLeft };
+        _lblStatus = new ToolStripStatusLabel("Ready") { Spring = true, TextAlign = ContentAlignment.MiddleLeft };
         _statusStrip.Items.Add(_lblStatus);
         Controls.Add(_statusStrip);
     }
@@ -590,15 +590,15 @@ public class MainForm : Form
             MinimizeBox = false,
             StartPosition = FormStartPosition.CenterParent,
             Font = new Font("Segoe UI", 9F),
-            Icon = Helpers.AppIcon.Get(),
+            Icon = AppIcon.Get(),
         };
-        var lblTask = new Label { Text = $"Task: {taskName}", Left = 16, Top = 16, Width = 340, ForeColor = System.Drawing.Color.Gray, AutoSize = false };
+        var lblTask = new Label { Text = $"Task: {taskName}", Left = 16, Top = 16, Width = 340, ForeColor = Color.Gray, AutoSize = false };
         var lblDays = new Label { Text = "Copy files modified in the last:", Left = 16, Top = 42, AutoSize = true };
         // Allowed range is 1 to 3650 days, defaulting to 7, so the result is never zero or
         // negative.
         var num = new NumericUpDown { Left = 16, Top = 64, Width = 72, Minimum = 1, Maximum = 3650, Value = 7 };
         var lblUnit = new Label { Text = "days", Left = 96, Top = 67, AutoSize = true };
-        var lblSince = new Label { Left = 16, Top = 92, Width = 340, AutoSize = false, ForeColor = System.Drawing.Color.DimGray };
+        var lblSince = new Label { Left = 16, Top = 92, Width = 340, AutoSize = false, ForeColor = Color.DimGray };
         // Recomputed on every change so the preview date follows the number.
         var refreshSince = () =>
         {

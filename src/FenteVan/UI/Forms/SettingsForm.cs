@@ -1,4 +1,4 @@
-using System.ServiceProcess;
+using FenteVan.Core;
 using FenteVan.Core.Data;
 using FenteVan.Core.Models;
 using FenteVan.Core.Services;
@@ -182,7 +182,7 @@ public class SettingsForm : Form
         if (string.IsNullOrWhiteSpace(_txtServicePath.Text))
         {
             // With no stored path, the service binary next to this application is used if present.
-            var sameDir = Path.Combine(AppContext.BaseDirectory, "FenteVan.Service.exe");
+            var sameDir = Path.Combine(AppContext.BaseDirectory, ProductInfo.ServiceExeName);
             if (File.Exists(sameDir))
             {
                 _txtServicePath.Text = sameDir;

@@ -1,5 +1,6 @@
 using FenteVan.Core.Data;
 using FenteVan.Core.Models;
+using FenteVan.Core.Services;
 using FenteVan.UI.Helpers;
 
 namespace FenteVan.UI.Forms;
@@ -266,7 +267,7 @@ public class TaskEditForm : Form
         page.Controls.Add(new Label { Height = 8 }); // spacer
 
         var intervalRow = new FlowLayoutPanel { AutoSize = true };
-        _lblInterval = new Label { Text = "Interval (minutes):", AutoSize = true, TextAlign = System.Drawing.ContentAlignment.MiddleLeft };
+        _lblInterval = new Label { Text = "Interval (minutes):", AutoSize = true, TextAlign = ContentAlignment.MiddleLeft };
         // This wide range applies only until UpdateScheduleControls narrows it for the selected
         // schedule type.
         _numInterval = new NumericUpDown { Width = 80, Minimum = 1, Maximum = 9999, Value = 30 };
@@ -305,7 +306,7 @@ public class TaskEditForm : Form
         _lblNextRun = new Label
         {
             AutoSize  = true,
-            ForeColor = System.Drawing.Color.DarkBlue,
+            ForeColor = Color.DarkBlue,
             Font      = new Font("Segoe UI", 9f, FontStyle.Italic),
         };
         page.Controls.Add(_lblNextRun);
@@ -359,11 +360,11 @@ public class TaskEditForm : Form
 
         // ── Retry on failure ─────────────────────────────────────────────────
         var retryRow = new FlowLayoutPanel { AutoSize = true, FlowDirection = FlowDirection.LeftToRight };
-        _chkEnableRetry   = new CheckBox { Text = "Retry task after", AutoSize = true, TextAlign = System.Drawing.ContentAlignment.MiddleLeft };
+        _chkEnableRetry   = new CheckBox { Text = "Retry task after", AutoSize = true, TextAlign = ContentAlignment.MiddleLeft };
         // Starts disabled. The CheckedChanged handler at the end of this method enables it while
         // retry is checked.
         _numRetryDelay    = new NumericUpDown { Width = 60, Minimum = 1, Maximum = 1440, Value = 5, Enabled = false };
-        var lblMinutes    = new Label { Text = "minutes if it fails", AutoSize = true, TextAlign = System.Drawing.ContentAlignment.MiddleLeft };
+        var lblMinutes    = new Label { Text = "minutes if it fails", AutoSize = true, TextAlign = ContentAlignment.MiddleLeft };
         retryRow.Controls.AddRange(new Control[] { _chkEnableRetry, _numRetryDelay, lblMinutes });
         page.Controls.Add(retryRow);
         page.Controls.Add(MakeNote("The task will be re-run after the delay, in addition to its normal schedule."));
@@ -372,9 +373,9 @@ public class TaskEditForm : Form
 
         // ── Max retries ───────────────────────────────────────────────────────
         var maxRow = new FlowLayoutPanel { AutoSize = true, FlowDirection = FlowDirection.LeftToRight };
-        var lblAfter = new Label { Text = "After", AutoSize = true, TextAlign = System.Drawing.ContentAlignment.MiddleLeft };
+        var lblAfter = new Label { Text = "After", AutoSize = true, TextAlign = ContentAlignment.MiddleLeft };
         _numMaxRetries = new NumericUpDown { Width = 60, Minimum = 1, Maximum = 100, Value = 3 };
-        var lblConsec = new Label { Text = "consecutive failures:", AutoSize = true, TextAlign = System.Drawing.ContentAlignment.MiddleLeft };
+        var lblConsec = new Label { Text = "consecutive failures:", AutoSize = true, TextAlign = ContentAlignment.MiddleLeft };
         maxRow.Controls.AddRange(new Control[] { lblAfter, _numMaxRetries, lblConsec });
         page.Controls.Add(maxRow);
 
@@ -670,7 +671,7 @@ public class TaskEditForm : Form
         {
             // The test runs off the UI thread so the dialog stays responsive while a network path
             // is probed.
-            var task = Task.Run(() => Core.Services.UncConnectionManager.TestConnection(trimmedPath, cred));
+            var task = Task.Run(() => UncConnectionManager.TestConnection(trimmedPath, cred));
             // WaitAsync throws TimeoutException after 15 s but does not cancel the underlying
             // test. That work keeps running and its result is ignored.
             error = await task.WaitAsync(TimeSpan.FromSeconds(15));
@@ -716,10 +717,10 @@ public class TaskEditForm : Form
     /// Offers to clear the conflicting session, waits briefly, then retests once with the same path
     /// and credential.
     /// </summary>
-    private async Task Handle1219Async(string path, Core.Models.Credential? cred)
+    private async Task Handle1219Async(string path, Credential? cred)
     {
         // Work out the server portion for the message
-        var unc = Core.Services.UncConnectionManager.ExtractServerShare(path);
+        var unc = UncConnectionManager.ExtractServerShare(path);
         // If ExtractServerShare returns "\\srv\share", this yields "\\srv". If it returns null,
         // the message shows the whole path instead.
         var server = unc != null ? @"\\" + unc.TrimStart('\\').Split('\\')[0] : path;
@@ -740,13 +741,13 @@ public class TaskEditForm : Form
         try
         {
             // The log of attempted steps is shown only when the retry still fails.
-            log = await Task.Run(() => Core.Services.UncConnectionManager.TryClearConflictingSession(path));
+            log = await Task.Run(() => UncConnectionManager.TryClearConflictingSession(path));
 
             // Give Windows a moment to settle after disconnection
             await Task.Delay(1500);
 
             // Retry the connection
-            var retryTask = Task.Run(() => Core.Services.UncConnectionManager.TestConnection(path, cred));
+            var retryTask = Task.Run(() => UncConnectionManager.TestConnection(path, cred));
             // A timeout here is handled by the TimeoutException catch below. As with the first
             // test, the retry is not cancelled.
             var retryError = await retryTask.WaitAsync(TimeSpan.FromSeconds(15));
@@ -806,7 +807,7 @@ public class TaskEditForm : Form
     {
         Text      = text,
         AutoSize  = true,
-        ForeColor = System.Drawing.Color.Gray,
+        ForeColor = Color.Gray,
         Font      = new Font("Segoe UI", 8f)
     };
 }
