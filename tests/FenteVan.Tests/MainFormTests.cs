@@ -1,11 +1,12 @@
 using System.Reflection;
 using System.Windows.Forms;
+using FenteVan.Core.Models;
 using FenteVan.UI.Forms;
 using Xunit;
 
 namespace FenteVan.Tests;
 
-/// <summary>MainForm under Xvfb (the README's test command gives it a display).</summary>
+/// <summary>The forms under Xvfb (the README's test command gives it a display).</summary>
 public class MainFormTests : TestData
 {
     [Fact]
@@ -26,5 +27,17 @@ public class MainFormTests : TestData
 
         Assert.False(Repo.GetTask(task.Id)!.IsEnabled);
         Assert.Equal("-", grid.Rows[0].Cells["colNextRun"].Value);
+    }
+
+    [Fact]
+    public void EditTask_SavesTheStoredSecondsInterval()
+    {
+        var task = AddTask("a", "b", t => t.Schedule = new ScheduleConfig { Type = ScheduleType.EverySeconds, IntervalSeconds = 10 });
+        using var form = new TaskEditForm(Repo, task);
+        form.Show();
+
+        ((Button)form.AcceptButton).PerformClick();
+
+        Assert.Equal(10, Repo.GetTask(task.Id)!.Schedule.IntervalSeconds);
     }
 }

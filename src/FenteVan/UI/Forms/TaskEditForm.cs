@@ -261,7 +261,14 @@ public class TaskEditForm : Form
         // Set before the handler below is attached. Otherwise the handler would fire while
         // _lblInterval and _numInterval are still null.
         _cmbScheduleType.SelectedIndex = 3;
-        _cmbScheduleType.SelectedIndexChanged += (_, _) => { UpdateScheduleControls(); UpdateNextRunLabel(); };
+        // Switching to seconds here also lifts the value to at least 30, so 5 minutes becomes 30
+        // seconds. The constructor's own refresh leaves a loaded task's seconds as stored.
+        _cmbScheduleType.SelectedIndexChanged += (_, _) =>
+        {
+            UpdateScheduleControls();
+            if (_cmbScheduleType.SelectedIndex == 0) _numInterval.Value = Math.Max(30, _numInterval.Value);
+            UpdateNextRunLabel();
+        };
         page.Controls.Add(_cmbScheduleType);
 
         page.Controls.Add(new Label { Height = 8 }); // spacer
@@ -521,9 +528,7 @@ public class TaskEditForm : Form
         _clbDays.Visible     = type == 4;
 
         // Raising Minimum or lowering Maximum past the current Value clamps Value automatically.
-        // Switching to seconds also lifts the value to at least 30, so 5 minutes becomes 30
-        // seconds.
-        if (type == 0) { _numInterval.Minimum = 10;  _numInterval.Maximum = 3600; _numInterval.Value = Math.Max(30, _numInterval.Value); }
+        if (type == 0) { _numInterval.Minimum = 10;  _numInterval.Maximum = 3600; }
         if (type == 1) { _numInterval.Minimum = 1;   _numInterval.Maximum = 1440; }
         // Here, for example, 1440 minutes becomes 168 hours because of the new Maximum. Daily and
         // weekly keep the previous range while the interval is hidden.
